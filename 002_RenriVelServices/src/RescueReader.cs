@@ -11,7 +11,7 @@ public static class RescueReader
 {
     public static async Task<RescueResult> ReadAsync(GwRunner runner, string sourceImage, GwOptions options)
     {
-        var previous = CaptureStore.FindForImage(sourceImage, requireSameFile: true)
+        var previous = CaptureStore.FindForImage(sourceImage, readOnly: true)
             ?? throw new InvalidOperationException("This image needs a matching RenriVel read report. Read the disk once in RenriVel before using Rescue Read.");
         var layout = DiskLayout.ForFormat(previous.Format);
         if (layout is null || !layout.AcceptsContainer(sourceImage) || previous.ImageLength != layout.ImageSize)
@@ -112,7 +112,7 @@ public static class RescueReader
             merged.Tracks[$"{index}.{head}"] = new TrackCapture { Cylinder = index, Head = head, Expected = track,
                 Found = found, Attempts = attempts, GaveUp = found != track };
         }
-        merged.Finish(0);
+        merged.Finish(0, false);
         CaptureStore.Save(merged);
         return new RescueResult(destination, pass, recovered, collected.Count(v => !v), conflictCount);
     }
