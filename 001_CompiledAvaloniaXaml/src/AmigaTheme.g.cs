@@ -12,6 +12,8 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 
+namespace CompiledAvaloniaXaml;
+
 public partial class AmigaThemeBuilder
 {
     public static void PopulateAmigaTheme(IServiceProvider serviceProvider, Styles rootInstance)

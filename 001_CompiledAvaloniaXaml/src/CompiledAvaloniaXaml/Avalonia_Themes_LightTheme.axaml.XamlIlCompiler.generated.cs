@@ -25,7 +25,7 @@ namespace CompiledAvaloniaXaml
             // The context carries the service provider and the theme's resource URI; every
             // deferred builder and dynamic resource below resolves against it, so it must be built
             // before any resource is added.
-            var context = new XamlIlContext.Context<Styles>(sp, new object[] { SharedInstance.Singleton }, "avares://RenriVel/Themes/LightTheme.axaml");
+            var context = new XamlIlContext.Context<Styles>(sp, new object[] { ServiceSingletons.Singleton }, "avares://RenriVel/Themes/LightTheme.axaml");
             context.RootObject = Target;
             context.IntermediateRoot = Target;
             // Themes/LightTheme.axaml
