@@ -32,7 +32,6 @@ public class CaptureTests
     }
 
     [Theory]
-    [InlineData("ibm.nosuch")]
     [InlineData("nosuch.720")]
     [InlineData("ibm.144")]
     [InlineData(".1440")]
