@@ -36,8 +36,9 @@ public sealed class GwRunner(string executable = "gw")
         using var process = new Process { StartInfo = new ProcessStartInfo(executable, arguments)
             { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false } };
         // Both streams arrive on their own threads; Feed takes the report's lock for each line.
-        process.OutputDataReceived += (_, e) => { if (e.Data is not null) report?.Feed(e.Data); };
-        process.ErrorDataReceived += (_, e) => { if (e.Data is not null) report?.Feed(e.Data); };
+        DataReceivedEventHandler feed = (_, e) => { if (e.Data is not null) report?.Feed(e.Data); };
+        process.OutputDataReceived += feed;
+        process.ErrorDataReceived += feed;
         process.Start();
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
