@@ -326,7 +326,7 @@ public sealed class CaptureReport
             // matches the original run.
             if (reportedFormat is { Length: > 0 }) format = reportedFormat;
             var report = new CaptureReport
-            { Format = format, Operation = Header("Operation") is "read" or "write" or "erase" ? Header("Operation")! : operation,
+            { Format = format, Command = Header("Command")!, Operation = Header("Operation") is "read" or "write" or "erase" ? Header("Operation")! : operation,
                 Layout = DiskLayout.ForFormat(format),
                 Cancelled = bool.TryParse(Header("Cancelled"), out var cancelled) && cancelled,
                 Fatal = bool.TryParse(Header("Fatal"), out var fatal) && fatal,

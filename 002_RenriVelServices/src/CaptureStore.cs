@@ -61,7 +61,7 @@ public static class CaptureStore
         {
             CaptureReport? r;
             try { r = JsonSerializer.Deserialize<CaptureReport>(File.ReadAllText(file)); }
-            catch (JsonException) { continue; }
+            catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException) { continue; }
             if (r?.SchemaVersion != 1 || r.ImageSha256 != h) continue;
             r.ImagePath = Path.GetFullPath(newImage);
             r.PreviousReports.Add(file);
