@@ -112,49 +112,49 @@ namespace CompiledAvaloniaXaml
                 dictionary.EnsureCapacity(dictionary.Count + 48);
             }
 
-            AddDeferred("Win.FontMain", &ThemeBuilders2.Build_1);
-            AddDeferred("Win.FontMono", &ThemeBuilders2.Build_2);
+            AddDeferred("Win.FontMain", &LightThemeBuilders.Build_1);
+            AddDeferred("Win.FontMono", &LightThemeBuilders.Build_2);
             // Plain doubles, not deferred, since they are cheap to create; FontSize setters read
             // them by key.
             root.Resources.Add("Win.FontSize", 14d);
             root.Resources.Add("Win.FontSizeMono", 12d);
-            AddDeferred("Win.BG", &ThemeBuilders2.Build_3);
-            AddDeferred("Win.Panel", &ThemeBuilders2.Build_4);
-            AddDeferred("Win.Panel2", &ThemeBuilders2.Build_5);
-            AddDeferred("Win.Text", &ThemeBuilders2.Build_6);
-            AddDeferred("Win.SubText", &ThemeBuilders2.Build_7);
-            AddDeferred("Win.Accent", &ThemeBuilders2.Build_8);
-            AddDeferred("Win.AccentHover", &ThemeBuilders2.Build_9);
-            AddDeferred("Win.Separator", &ThemeBuilders2.Build_10);
-            AddDeferred("Win.Highlight", &ThemeBuilders2.Build_11);
-            AddDeferred("Win.Success", &ThemeBuilders2.Build_12);
-            AddDeferred("Win.Warning", &ThemeBuilders2.Build_13);
-            AddDeferred("Win.Error", &ThemeBuilders2.Build_14);
-            AddDeferred("Win.TitleBar.BG", &ThemeBuilders2.Build_15);
-            AddDeferred("Win.TitleBar.FG", &ThemeBuilders2.Build_16);
-            AddDeferred("Win.TitleBar.Close", &ThemeBuilders2.Build_17);
-            AddDeferred("Win.TitleBar.Min", &ThemeBuilders2.Build_18);
-            AddDeferred("Win.Input.BG", &ThemeBuilders2.Build_19);
-            AddDeferred("Win.Input.Border", &ThemeBuilders2.Build_20);
-            AddDeferred("Win.Input.FocusBdr", &ThemeBuilders2.Build_21);
-            AddDeferred("Win.Btn.BG", &ThemeBuilders2.Build_22);
-            AddDeferred("Win.Btn.FG", &ThemeBuilders2.Build_23);
-            AddDeferred("Win.Btn.Hover", &ThemeBuilders2.Build_24);
-            AddDeferred("Win.Btn.Pressed", &ThemeBuilders2.Build_25);
-            AddDeferred("Win.Btn.Disabled.BG", &ThemeBuilders2.Build_26);
-            AddDeferred("Win.Btn.Disabled.FG", &ThemeBuilders2.Build_27);
-            AddDeferred("Win.Btn.Ghost.Hover", &ThemeBuilders2.Build_28);
-            AddDeferred("Win.Tab.Active.BG", &ThemeBuilders2.Build_29);
-            AddDeferred("Win.Tab.Active.FG", &ThemeBuilders2.Build_30);
-            AddDeferred("Win.Tab.Active.Bdr", &ThemeBuilders2.Build_31);
-            AddDeferred("Win.Tab.Idle.BG", &ThemeBuilders2.Build_32);
-            AddDeferred("Win.Tab.Idle.FG", &ThemeBuilders2.Build_33);
-            AddDeferred("Win.Log.BG", &ThemeBuilders2.Build_34);
-            AddDeferred("Win.Log.FG", &ThemeBuilders2.Build_35);
-            AddDeferred("Win.Cmd.BG", &ThemeBuilders2.Build_36);
-            AddDeferred("Win.Cmd.FG", &ThemeBuilders2.Build_37);
-            AddDeferred("Amiga.Highlight", &ThemeBuilders2.Build_38);
-            AddDeferred("Amiga.Shadow", &ThemeBuilders2.Build_39);
+            AddDeferred("Win.BG", &LightThemeBuilders.Build_3);
+            AddDeferred("Win.Panel", &LightThemeBuilders.Build_4);
+            AddDeferred("Win.Panel2", &LightThemeBuilders.Build_5);
+            AddDeferred("Win.Text", &LightThemeBuilders.Build_6);
+            AddDeferred("Win.SubText", &LightThemeBuilders.Build_7);
+            AddDeferred("Win.Accent", &LightThemeBuilders.Build_8);
+            AddDeferred("Win.AccentHover", &LightThemeBuilders.Build_9);
+            AddDeferred("Win.Separator", &LightThemeBuilders.Build_10);
+            AddDeferred("Win.Highlight", &LightThemeBuilders.Build_11);
+            AddDeferred("Win.Success", &LightThemeBuilders.Build_12);
+            AddDeferred("Win.Warning", &LightThemeBuilders.Build_13);
+            AddDeferred("Win.Error", &LightThemeBuilders.Build_14);
+            AddDeferred("Win.TitleBar.BG", &LightThemeBuilders.Build_15);
+            AddDeferred("Win.TitleBar.FG", &LightThemeBuilders.Build_16);
+            AddDeferred("Win.TitleBar.Close", &LightThemeBuilders.Build_17);
+            AddDeferred("Win.TitleBar.Min", &LightThemeBuilders.Build_18);
+            AddDeferred("Win.Input.BG", &LightThemeBuilders.Build_19);
+            AddDeferred("Win.Input.Border", &LightThemeBuilders.Build_20);
+            AddDeferred("Win.Input.FocusBdr", &LightThemeBuilders.Build_21);
+            AddDeferred("Win.Btn.BG", &LightThemeBuilders.Build_22);
+            AddDeferred("Win.Btn.FG", &LightThemeBuilders.Build_23);
+            AddDeferred("Win.Btn.Hover", &LightThemeBuilders.Build_24);
+            AddDeferred("Win.Btn.Pressed", &LightThemeBuilders.Build_25);
+            AddDeferred("Win.Btn.Disabled.BG", &LightThemeBuilders.Build_26);
+            AddDeferred("Win.Btn.Disabled.FG", &LightThemeBuilders.Build_27);
+            AddDeferred("Win.Btn.Ghost.Hover", &LightThemeBuilders.Build_28);
+            AddDeferred("Win.Tab.Active.BG", &LightThemeBuilders.Build_29);
+            AddDeferred("Win.Tab.Active.FG", &LightThemeBuilders.Build_30);
+            AddDeferred("Win.Tab.Active.Bdr", &LightThemeBuilders.Build_31);
+            AddDeferred("Win.Tab.Idle.BG", &LightThemeBuilders.Build_32);
+            AddDeferred("Win.Tab.Idle.FG", &LightThemeBuilders.Build_33);
+            AddDeferred("Win.Log.BG", &LightThemeBuilders.Build_34);
+            AddDeferred("Win.Log.FG", &LightThemeBuilders.Build_35);
+            AddDeferred("Win.Cmd.BG", &LightThemeBuilders.Build_36);
+            AddDeferred("Win.Cmd.FG", &LightThemeBuilders.Build_37);
+            AddDeferred("Amiga.Highlight", &LightThemeBuilders.Build_38);
+            AddDeferred("Amiga.Shadow", &LightThemeBuilders.Build_39);
             root.Resources.Add("Win.Corner", new CornerRadius(8d, 8d, 8d, 8d));
             root.Resources.Add("Win.CornerBtn", new CornerRadius(8d, 8d, 8d, 8d));
             root.Resources.Add("Win.BtnPadding", new Thickness(14d, 6d, 14d, 6d));
@@ -162,8 +162,8 @@ namespace CompiledAvaloniaXaml
             // so the light theme shows "Dark".
             root.Resources.Add("Win.ThemeName", "Light");
             root.Resources.Add("Win.ThemeToggleLabel", "Dark");
-            AddDeferred("Win.Drive.BG", &ThemeBuilders2.Build_40);
-            AddDeferred("Win.Drive.Border", &ThemeBuilders2.Build_41);
+            AddDeferred("Win.Drive.BG", &LightThemeBuilders.Build_40);
+            AddDeferred("Win.Drive.Border", &LightThemeBuilders.Build_41);
 
             var textBox = BeginStyle(Selectors.OfType(null, typeof(TextBox)));
             AddResourceSetter(textBox, TemplatedControl.BackgroundProperty, "Win.Input.BG");
@@ -236,7 +236,7 @@ namespace CompiledAvaloniaXaml
             AddResourceSetter(primaryButton, TemplatedControl.FontFamilyProperty, "Win.FontMain");
             AddResourceSetter(primaryButton, TemplatedControl.FontSizeProperty, "Win.FontSize");
             AddSetter(primaryButton, InputElement.CursorProperty, new Cursor(StandardCursorType.Hand));
-            AddTemplateSetter(primaryButton, &ThemeBuilders2.Build_42);
+            AddTemplateSetter(primaryButton, &LightThemeBuilders.Build_42);
             EndStyle(primaryButton);
 
             // Hover, pressed and disabled states set the background on the template's "bd" border,
@@ -269,7 +269,7 @@ namespace CompiledAvaloniaXaml
             AddSetter(ghostButton, InputElement.CursorProperty, new Cursor(StandardCursorType.Hand));
             AddResourceSetter(ghostButton, TemplatedControl.FontFamilyProperty, "Win.FontMain");
             AddResourceSetter(ghostButton, TemplatedControl.FontSizeProperty, "Win.FontSize");
-            AddTemplateSetter(ghostButton, &ThemeBuilders2.Build_43);
+            AddTemplateSetter(ghostButton, &LightThemeBuilders.Build_43);
             EndStyle(ghostButton);
 
             var ghostButtonHover = BeginStyle(TemplateBorder(Selectors.OfType(null, typeof(Button)).Class("ghost").Class(":pointerover")));
@@ -297,7 +297,7 @@ namespace CompiledAvaloniaXaml
             // deferred and built per control.
             AddSetter(tab, TemplatedControl.TemplateProperty, new ControlTemplate
             {
-                Content = Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<Control>((nint)(delegate*<IServiceProvider, object>)&ThemeBuilders2.Build_44, context)
+                Content = Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<Control>((nint)(delegate*<IServiceProvider, object>)&LightThemeBuilders.Build_44, context)
             });
             EndStyle(tab);
 

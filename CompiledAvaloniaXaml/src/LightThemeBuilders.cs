@@ -9,7 +9,7 @@ namespace CompiledAvaloniaXaml
     /// The deferred builders of Themes/LightTheme.axaml: its fonts, its light palette (light
     /// backgrounds, dark text, one blue accent) and its button and tab templates.
     /// </summary>
-    internal static class ThemeBuilders2
+    internal static class LightThemeBuilders
     {
         public static object Build_1(IServiceProvider sp) => new FontFamily("Inter"); // Win.FontMain
         public static object Build_2(IServiceProvider sp) => new FontFamily("Cascadia Mono, Consolas, DejaVu Sans Mono"); // Win.FontMono
