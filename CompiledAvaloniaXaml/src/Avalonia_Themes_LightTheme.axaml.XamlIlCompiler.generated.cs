@@ -16,20 +16,18 @@ namespace CompiledAvaloniaXaml
     public partial class AmigaThemeBuilder
     {
         /// <summary>
-        /// Fills Target with the light theme: resource keys first, then control styles that look
+        /// Fills root with the light theme: resource keys first, then control styles that look
         /// those keys up by name, so a dark theme must define the same keys for a theme switch to
         /// restyle everything.
         /// </summary>
-        public static unsafe void PopulateStyles(IServiceProvider sp, Styles Target)
+        public static unsafe void PopulateStyles(IServiceProvider sp, Styles root)
         {
             // The context carries the service provider and the theme's resource URI; every
             // deferred builder and dynamic resource below resolves against it, so it must be built
             // before any resource is added.
             var context = new XamlIlContext.Context<Styles>(sp, new object[] { ServiceSingletons.Singleton }, "avares://RenriVel/Themes/LightTheme.axaml");
-            context.RootObject = Target;
-            context.IntermediateRoot = Target;
-            // Themes/LightTheme.axaml
-            var root = Target;
+            context.RootObject = root;
+            context.IntermediateRoot = root;
             // Root stays pushed as parent for the whole method and is popped only after the last
             // style; nested pushes below must each be matched by a pop or later setters resolve
             // against the wrong parent.
@@ -331,7 +329,7 @@ namespace CompiledAvaloniaXaml
             context.PopParent();
             // Only a StyledElement can own a name scope; a plain Styles target skips this, but the
             // scope is still completed below.
-            if ((object)Target is StyledElement nameScopeOwner)
+            if ((object)root is StyledElement nameScopeOwner)
             {
                 NameScope.SetNameScope(nameScopeOwner, context.AvaloniaNameScope);
             }
