@@ -60,15 +60,15 @@ public sealed class Fat12Image
                 string extension = Encoding.ASCII.GetString(_data, item + 8, 3).TrimEnd();
                 if (extension.Length > 0) name += "." + extension;
                 if (name.IndexOfAny(['/', '\\', ':', '\0']) >= 0) throw new InvalidDataException("A directory entry contains an invalid filename.");
-                int first_cluster = U16(item + 26);
+                int firstCluster = U16(item + 26);
                 uint size = BinaryPrimitives.ReadUInt32LittleEndian(_data.AsSpan(item + 28));
                 if (size > int.MaxValue) throw new InvalidDataException("A file length is invalid.");
-                var entry = new Fat12Entry(parent + name, name, (attributes & 0x10) != 0, (int)size, first_cluster, item);
+                var entry = new Fat12Entry(parent + name, name, (attributes & 0x10) != 0, (int)size, firstCluster, item);
                 entries.Add(entry);
                 if (entry.IsDirectory)
                 {
-                    if (first_cluster < 2) throw new InvalidDataException("A directory cluster is invalid.");
-                    Walk(first_cluster, entry.Path + "/", depth + 1);
+                    if (firstCluster < 2) throw new InvalidDataException("A directory cluster is invalid.");
+                    Walk(firstCluster, entry.Path + "/", depth + 1);
                 }
             }
         }
@@ -154,17 +154,17 @@ public sealed class Fat12Image
         var layout = DiskLayout.ForFormat(format) ?? throw new InvalidOperationException("Choose a standard IBM PC floppy format.");
         if (!format.StartsWith("ibm.", StringComparison.Ordinal) || layout.BytesPerSector != 512 || !layout.CanMerge) throw new InvalidOperationException("Choose a standard IBM PC floppy format.");
         int sectors = layout.SectorCount;
-        int fatCount = format is "ibm.320" or "ibm.360" or "ibm.720" or "ibm.2880" ? 2 : 1;
-        int root = format is "ibm.160" or "ibm.180" ? 64 : format == "ibm.2880" ? 240 : sectors <= 1440 ? 112 : 224;
-        int rootSectors = (root * 32 + 511) / 512;
+        int sectorsPerCluster = format is "ibm.320" or "ibm.360" or "ibm.720" or "ibm.2880" ? 2 : 1;
+        int rootEntries = format is "ibm.160" or "ibm.180" ? 64 : format == "ibm.2880" ? 240 : sectors <= 1440 ? 112 : 224;
+        int rootSectors = (rootEntries * 32 + 511) / 512;
         int fatSectors = 1;
-        while (fatSectors * 512 * 2 / 3 < (sectors - 1 - 2 * fatSectors - rootSectors) / fatCount + 2) fatSectors++;
+        while (fatSectors * 512 * 2 / 3 < (sectors - 1 - 2 * fatSectors - rootSectors) / sectorsPerCluster + 2) fatSectors++;
         byte media = format switch { "ibm.160" => 0xfe, "ibm.180" => 0xfc, "ibm.320" => 0xff, "ibm.360" => 0xfd,
             "ibm.720" or "ibm.1200" => 0xf9, _ => 0xf0 };
         var bytes = new byte[sectors * 512];
         void Put(int offset, int value) => BinaryPrimitives.WriteUInt16LittleEndian(bytes.AsSpan(offset), (ushort)value);
         bytes[0] = 0xeb; bytes[1] = 0x3c; bytes[2] = 0x90; Encoding.ASCII.GetBytes("HMWZL1.0").CopyTo(bytes, 3);
-        Put(11, 512); bytes[13] = (byte)fatCount; Put(14, 1); bytes[16] = 2; Put(17, root); Put(19, sectors); bytes[21] = media;
+        Put(11, 512); bytes[13] = (byte)sectorsPerCluster; Put(14, 1); bytes[16] = 2; Put(17, rootEntries); Put(19, sectors); bytes[21] = media;
         Put(22, fatSectors); Put(24, layout.Sectors.First()); Put(26, layout.Heads); bytes[38] = 0x29;
         Random.Shared.NextBytes(bytes.AsSpan(39, 4));
         label = Regex.Replace(label.ToUpperInvariant(), "[^A-Z0-9 _-]", "_"); label = label[..Math.Min(11, label.Length)];
