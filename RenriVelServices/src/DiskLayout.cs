@@ -64,9 +64,9 @@ public sealed record DiskLayout(int Cylinders, int Heads, int[] Sectors, int Byt
             var content = tracks.Groups[3].Value;
             if (!int.TryParse(Regex.Match(content, @"\bsecs\s*=\s*(\d+)").Groups[1].Value, out int count)) continue;
             // If bps is absent, the default is 256 bytes for c64.gcr and 512 otherwise.
-            int track = int.TryParse(Regex.Match(content, @"\bbps\s*=\s*(\d+)").Groups[1].Value, out int b) ? b : encoding == "c64.gcr" ? 256 : 512;
-            if (bytes != 0 && bytes != track) variable = true;
-            bytes = track;
+            int sectorSize = int.TryParse(Regex.Match(content, @"\bbps\s*=\s*(\d+)").Groups[1].Value, out int b) ? b : encoding == "c64.gcr" ? 256 : 512;
+            if (bytes != 0 && bytes != sectorSize) variable = true;
+            bytes = sectorSize;
             for (int c = 0; c < cylinders; c++)
                 for (int h = 0; h < heads; h++)
                     if (Matches(spec, c, h) && (spec != "*" || array[c * heads + h] == 0))

@@ -99,18 +99,18 @@ public static class RescueReader
             Log = [$"Recovered {recovered} sectors; {collected.Count(v => !v)} remain unknown or missing.",
                 $"{conflictCount} sectors differed between valid reads; earlier valid data was retained."]
         };
-        foreach (var index in Enumerable.Range(0, layout.Cylinders))
+        foreach (var cylinder in Enumerable.Range(0, layout.Cylinders))
         for (int head = 0; head < layout.Heads; head++)
         {
-            int track = layout.Sectors[layout.TrackIndex(index, head)];
-            int offset = layout.SectorOffset(index, head);
-            int found = collected.Skip(offset).Take(track).Count(v => v);
+            int count = layout.Sectors[layout.TrackIndex(cylinder, head)];
+            int offset = layout.SectorOffset(cylinder, head);
+            int found = collected.Skip(offset).Take(count).Count(v => v);
             // A track missing from a report counts as one attempt, so a merged track always shows
             // at least two.
-            int attempts = (oldReport.Tracks.GetValueOrDefault($"{index}.{head}")?.Attempts ?? 1) +
-                (newReport.Tracks.GetValueOrDefault($"{index}.{head}")?.Attempts ?? 1);
-            merged.Tracks[$"{index}.{head}"] = new TrackCapture { Cylinder = index, Head = head, Expected = track,
-                Found = found, Attempts = attempts, GaveUp = found != track };
+            int attempts = (oldReport.Tracks.GetValueOrDefault($"{cylinder}.{head}")?.Attempts ?? 1) +
+                (newReport.Tracks.GetValueOrDefault($"{cylinder}.{head}")?.Attempts ?? 1);
+            merged.Tracks[$"{cylinder}.{head}"] = new TrackCapture { Cylinder = cylinder, Head = head, Expected = count,
+                Found = found, Attempts = attempts, GaveUp = found != count };
         }
         merged.Finish(0, false);
         CaptureStore.Save(merged);
